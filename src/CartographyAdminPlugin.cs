@@ -54,7 +54,7 @@ namespace CartographyAdmin
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         private void Update()
