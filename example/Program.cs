@@ -237,6 +237,24 @@ internal static class Program
             return;
         }
 
+        // The list shows the rows its viewport lets through.
+        ScrollRect scroll = part.GetComponent<ScrollRect>();
+        if (scroll != null)
+        {
+            float y = scroll.content.anchoredPosition.y, height = scroll.viewport.rect.height;
+            System.Console.WriteLine($"  (list scrolled {y:0} of {Math.Max(0f, scroll.content.rect.height - height):0})");
+
+            foreach (RectTransform row in scroll.content.GetComponentsInChildren<Button>().Select(b => b.transform))
+            {
+                if (-row.anchoredPosition.y + row.rect.height > y && -row.anchoredPosition.y < y + height)
+                {
+                    ShowPart(row);
+                }
+            }
+
+            return;
+        }
+
         Button button = part.GetComponent<Button>();
         TMP_InputField input = part.GetComponent<TMP_InputField>();
         TMP_Text text = part.GetComponent<TMP_Text>();
