@@ -187,10 +187,16 @@ internal static class Program
         return texts.Length > 0 ? string.Join(" | ", texts) : button.name;
     }
 
+    private static string Shown(GameObject part) => Shown(part.activeSelf);
+
+    private static string Shown(bool shown) => shown ? "shown" : "hidden";
+
     private static void Show()
     {
         System.Console.WriteLine($"  HUD message: {MessageHud.instance.m_centerMessage}");
         System.Console.WriteLine($"  hover: {Hud.instance.m_hoverName.text.Replace("\n", " / ")}");
+        System.Console.WriteLine($"  crosshair {Shown(Hud.instance.m_crosshair.gameObject)}, stealth {Shown(Hud.instance.m_hidden)}, " +
+                                 $"inventory {Shown(InventoryGui.instance.m_visible)}, game menu {Shown(Menu.instance.m_visible)}");
         Canvas panel = Object.FindObjectsOfType<Canvas>().FirstOrDefault(c => c.name == "CartographyAdmin_MarkerManager");
 
         if (panel != null)

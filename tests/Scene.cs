@@ -7,7 +7,10 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CartographyAdmin;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +23,8 @@ internal static class Scene
     public static MapTable Start(string cfg = "", params Minimap.PinData[] pins)
     {
         MarkerManagerWindow.Close();
+        MarkerSession.SortBy = SortColumn.Distance;
+        MarkerSession.SortDescending = false;
         Player = GameScene.Build();
         Player.transform.position = new Vector3(0f, 0f, 3f);
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cartography-tests", Guid.NewGuid().ToString("N"));
@@ -63,6 +68,33 @@ internal static class Scene
     {
         Player.m_hovering = Table.m_readSwitch.gameObject;
         Frame(KeyCode.LeftShift, KeyCode.E);
+    }
+
+    // The Valheim-styled panel's active buttons, texts and rows, as a player sees them.
+    public static void Click(string label)
+    {
+        Assert.True(Object.FindObjectsOfType<Button>().First(b => Label(b) == label).Press(), label);
+    }
+
+    public static string Label(Button button)
+    {
+        string[] texts = button.GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t.Length > 0).ToArray();
+        return texts.Length > 0 ? string.Join(" | ", texts) : button.name;
+    }
+
+    public static List<string> Rows()
+    {
+        return Object.FindObjectsOfType<Button>().Where(b => b.name == "Marker").Select(Label).ToList();
+    }
+
+    public static List<string> Texts()
+    {
+        return Object.FindObjectsOfType<TMP_Text>().Select(t => t.text).ToList();
+    }
+
+    public static TMP_InputField Field(int index)
+    {
+        return Object.FindObjectsOfType<TMP_InputField>().Where(f => f.name == "Input").ElementAt(index);
     }
 
     public static string Log(Action action)
