@@ -25,6 +25,8 @@ internal static class Scene
         MarkerManagerWindow.Close();
         MarkerSession.SortBy = SortColumn.Distance;
         MarkerSession.SortDescending = false;
+        MarkerSession.DuplicatesOnly = false;
+        MarkerSession.Filter = "";
         Player = GameScene.Build();
         Player.transform.position = new Vector3(0f, 0f, 3f);
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cartography-tests", Guid.NewGuid().ToString("N"));
