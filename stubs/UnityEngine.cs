@@ -177,8 +177,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)Components[0];
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => _active;
 
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -408,7 +406,6 @@ namespace UnityEngine
         Tab,
         Escape,
         E,
-        M,
         LeftShift,
         RightShift,
         LeftControl,

@@ -8,10 +8,8 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown,
         KeyDown,
         Repaint,
-        Layout,
         Used
     }
 

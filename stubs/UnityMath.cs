@@ -96,8 +96,6 @@ namespace UnityEngine
 
         public float xMin => x;
 
-        public float yMin => y;
-
         public Vector2 min => new Vector2(x, y);
 
         public Vector2 size => new Vector2(width, height);
