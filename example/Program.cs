@@ -98,6 +98,9 @@ internal static class Program
             case "destroy-table":
                 Object.Destroy(_table.gameObject);
                 break;
+            case "destroy-inventory":
+                Object.Destroy(InventoryGui.instance.gameObject);
+                break;
             case "player":
                 GameScene.AddPlayer(long.Parse(parts[0]), string.Join(" ", parts.Skip(1)), new Vector3(30f, 0f, 30f));
                 break;
@@ -196,7 +199,7 @@ internal static class Program
         System.Console.WriteLine($"  HUD message: {MessageHud.instance.m_centerMessage}");
         System.Console.WriteLine($"  hover: {Hud.instance.m_hoverName.text.Replace("\n", " / ")}");
         System.Console.WriteLine($"  crosshair {Shown(Hud.instance.m_crosshair.gameObject)}, stealth {Shown(Hud.instance.m_hidden)}, " +
-                                 $"inventory {Shown(InventoryGui.instance.m_visible)}, game menu {Shown(Menu.instance.m_visible)}");
+                                 $"inventory {Shown(InventoryGui.IsVisible())}, game menu {Shown(Menu.IsVisible())}");
         Canvas panel = Object.FindObjectsOfType<Canvas>().FirstOrDefault(c => c.name == "CartographyAdmin_MarkerManager");
 
         if (panel != null)
