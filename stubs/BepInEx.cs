@@ -162,8 +162,6 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
 
         public abstract string GetSerializedValue();
-
-        public abstract void SetSerializedValue(string text);
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -188,7 +186,7 @@ namespace BepInEx.Configuration
         }
 
         // A value that can't be read keeps the current one.
-        public override void SetSerializedValue(string text)
+        public void SetSerializedValue(string text)
         {
             try
             {

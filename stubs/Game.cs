@@ -383,7 +383,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft,
         Center
     }
 
@@ -394,10 +393,7 @@ public class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text)
     {
-        if (type == MessageType.Center)
-        {
-            m_centerMessage = text;
-        }
+        m_centerMessage = text;
     }
 }
 

@@ -1,4 +1,5 @@
-// Stand-in for the game's scene and prefabs (the objects the game's world loads); not the real game.
+// Stand-in for the game's scene and prefabs (the objects the game's world loads) and for its
+// GUIFramework.GuiInputField; not the real game.
 // Build makes the game's standing objects with the UI parts they own; the Place methods make the
 // pieces a world holds. Sprites, fonts and materials are blank placeholders.
 using System.Linq;

@@ -16,7 +16,6 @@ public class Minimap : MonoBehaviour
         Icon3,
         Icon4,
         Death,
-        Bed,
         Boss
     }
 
@@ -36,11 +35,8 @@ public class Minimap : MonoBehaviour
 
     public class PinNameData
     {
-        public readonly PinData Pin;
-
         public PinNameData(PinData pin)
         {
-            Pin = pin;
         }
     }
 

@@ -9,7 +9,6 @@ namespace TMPro
 {
     public enum FontStyles
     {
-        Normal,
         Bold
     }
 
@@ -28,7 +27,6 @@ namespace TMPro
 
     public enum TextOverflowModes
     {
-        Overflow,
         Ellipsis
     }
 

@@ -145,7 +145,6 @@ namespace UnityEngine
 
     public enum HideFlags
     {
-        None,
         HideAndDontSave = 61
     }
 
@@ -212,11 +211,6 @@ namespace UnityEngine
             return transform.GetComponentInParent<T>();
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            return transform.GetComponentInChildren<T>(includeInactive);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             return transform.GetComponentsInChildren<T>(includeInactive);
@@ -229,11 +223,7 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
 
-        public override string name
-        {
-            get { return gameObject.name; }
-            set { gameObject.name = value; }
-        }
+        public override string name => gameObject.name;
 
         public T GetComponent<T>()
         {
@@ -329,7 +319,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -386,7 +375,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour behaviour in gameObject.Components.OfType<MonoBehaviour>().ToArray())
                 {
                     // An earlier call this frame may have destroyed or switched off this one.
-                    if (behaviour != null && behaviour.enabled && gameObject.activeInHierarchy)
+                    if (behaviour != null && gameObject.activeInHierarchy)
                     {
                         behaviour.Call(message);
                     }
@@ -458,9 +447,9 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
+        public static int width { get; } = 1920;
 
-        public static int height { get; set; } = 1080;
+        public static int height { get; } = 1080;
     }
 
     public class Camera : Behaviour

@@ -219,7 +219,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
             ScaleWithScreenSize
         }
 
@@ -264,8 +263,6 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced
         }
 
         public Sprite sprite { get; set; }
@@ -315,7 +312,6 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight,
             BottomToTop
         }
 
@@ -332,7 +328,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Elastic,
             Clamped
         }
 
@@ -362,11 +357,6 @@ namespace UnityEngine.UI
         /// </summary>
         public float verticalNormalizedPosition
         {
-            get
-            {
-                float hidden = content.rect.height - viewport.rect.height;
-                return hidden <= 0f ? 1f : 1f - content.anchoredPosition.y / hidden;
-            }
             set
             {
                 float hidden = Mathf.Max(0f, content.rect.height - viewport.rect.height);
