@@ -119,9 +119,10 @@ public class Minimap : MonoBehaviour
         pin.m_uiElement = null;
     }
 
-    private bool HavePin(PinData pin)
+    // A pin of the same owner within a metre is the same pin.
+    private static bool HavePin(List<PinData> pins, PinData pin)
     {
-        return m_pins.Exists(p => p.m_ownerID == pin.m_ownerID && Utils.DistanceXZ(p.m_pos, pin.m_pos) < 1f);
+        return pins.Exists(p => p.m_ownerID == pin.m_ownerID && Utils.DistanceXZ(p.m_pos, pin.m_pos) < 1f);
     }
 
     private static long LocalPlayerId => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
@@ -134,7 +135,7 @@ public class Minimap : MonoBehaviour
     {
         foreach (PinData pin in ReadSharedMap(dataArray, out _))
         {
-            if (pin.m_ownerID != LocalPlayerId && !HavePin(pin))
+            if (pin.m_ownerID != LocalPlayerId && !HavePin(m_pins, pin))
             {
                 AddPin(pin.m_pos, pin.m_type, pin.m_name, true, pin.m_checked, pin.m_ownerID, pin.m_author);
             }
@@ -156,8 +157,7 @@ public class Minimap : MonoBehaviour
                 m_ownerID = pin.m_ownerID != 0L ? pin.m_ownerID : LocalPlayerId, m_author = pin.m_author
             };
 
-            if (pin.m_save && pin.m_type != PinType.Death && !pins.Exists(p => p.m_ownerID == shared.m_ownerID &&
-                                                                              Utils.DistanceXZ(p.m_pos, pin.m_pos) < 1f))
+            if (pin.m_save && pin.m_type != PinType.Death && !HavePin(pins, shared))
             {
                 pins.Add(shared);
             }
