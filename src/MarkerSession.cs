@@ -374,8 +374,12 @@ namespace CartographyAdmin
             }
 
             // Saved even when nothing was applied, so the write effect and map refresh always run
-            // on a permitted save.
-            data.Save(Table);
+            // on a permitted save. A table that can't be written keeps the edits for another try.
+            if (!data.Save(Table))
+            {
+                Status = "Can't save to this table.";
+                return;
+            }
 
             // Play the table's write effect.
             Table.m_writeEffects.Create(Table.transform.position, Table.transform.rotation);

@@ -124,19 +124,19 @@ namespace CartographyAdmin
             return compressed != null ? Read(Utils.Decompress(compressed)) : new SharedMapData();
         }
 
-        public void Save(MapTable table)
+        public bool Save(MapTable table)
         {
             var view = table.GetComponent<ZNetView>();
 
-            // With no valid view the save is dropped silently, while Save in MarkerSession still
-            // reports success.
+            // With no valid view nothing is sent, and false tells Save in MarkerSession so.
             if (view == null || !view.IsValid())
             {
-                return;
+                return false;
             }
 
             // Compressed, then sent to the table through its map data RPC.
             view.InvokeRPC("MapData", new ZPackage(Utils.Compress(Write())));
+            return true;
         }
     }
 

@@ -65,7 +65,7 @@ public class TableDataTests
     }
 
     [Fact]
-    public void SaveWritesNothingWhenYouMayNoLongerManageTheTable()
+    public void SaveWritesNothingAndKeepsTheEditsWhenRefusedOrTheTableCantBeWritten()
     {
         Scene.Start("", Markers());
         Scene.OpenManager();
@@ -75,6 +75,14 @@ public class TableDataTests
 
         Assert.Equal("Only the table's builder, players on a ward here,\nor server admins can manage these markers.", MarkerSession.Status);
         Assert.Equal("Home", Scene.TablePins()[0].m_name);
+        Assert.Equal(1, MarkerSession.ChangeCount);
+
+        // The table's network view is gone, so nothing can be sent to it.
+        Scene.Table.GetComponent<Piece>().m_creator = Me;
+        UnityEngine.Object.Destroy(Scene.Table.GetComponent<ZNetView>());
+        MarkerSession.Save();
+
+        Assert.Equal("Can't save to this table.", MarkerSession.Status);
         Assert.Equal(1, MarkerSession.ChangeCount);
     }
 
