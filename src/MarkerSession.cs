@@ -218,7 +218,7 @@ namespace CartographyAdmin
                 // 1000 pins make about 500,000 distance checks.
                 for (int j = i + 1; j < count; j++)
                 {
-                    if (Rows[i].Original.Type == Rows[j].Original.Type &&
+                    if (Rows[i].Type == Rows[j].Type &&
                         Utils.DistanceXZ(Rows[i].Original.Pos, Rows[j].Original.Pos) <= radius)
                     {
                         // Roots are joined rather than the pins themselves, so A near B and B near

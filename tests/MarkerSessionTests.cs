@@ -27,6 +27,11 @@ public class MarkerSessionTests
         Assert.True(a.DuplicateGroup >= 0);
         Assert.Equal(new[] { a.DuplicateGroup, a.DuplicateGroup }, new[] { b.DuplicateGroup, c.DuplicateGroup });
         Assert.Equal(new[] { -1, -1 }, new[] { otherIcon.DuplicateGroup, far.DuplicateGroup });
+
+        // An icon changed in the manager counts when the groups are found again.
+        otherIcon.Type = Icon0;
+        MarkerSession.FindDuplicates();
+        Assert.Equal(a.DuplicateGroup, otherIcon.DuplicateGroup);
     }
 
     [Fact]
